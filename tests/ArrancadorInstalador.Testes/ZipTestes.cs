@@ -7,15 +7,24 @@ using Xunit;
 namespace CallaRo.ArrancadorInstalador.Testes
 {
     // O leitor de ZIP de que depende a instalação do WMF 5.1.
-    public class ZipTestes
+    public class ZipTestes : IDisposable
     {
         static readonly byte[] Conteudo = new byte[100000];
         readonly string pasta = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
 
+        static ZipTestes()
+        {
+            for (int i = 0; i < Conteudo.Length; i++) Conteudo[i] = (byte)(i % 251);
+        }
+
         public ZipTestes()
         {
             Directory.CreateDirectory(pasta);
-            for (int i = 0; i < Conteudo.Length; i++) Conteudo[i] = (byte)(i % 251);
+        }
+
+        public void Dispose()
+        {
+            Directory.Delete(pasta, true);
         }
 
         [Fact]
