@@ -39,10 +39,10 @@ namespace CallaRo.ArrancadorInstalador
             public IntPtr pSIPClientData = IntPtr.Zero;
             public uint dwUIChoice = 2; // WTD_UI_NONE: nunca abre avisos do Windows
             /// <summary>
-            /// Revocation checks are off (0), so a certificate that has been revoked but not
-            /// expired still yields 0.
+            /// Revocation is checked on the whole chain (1), so a certificate that has been
+            /// revoked but not expired is rejected.
             /// </summary>
-            public uint fdwRevocationChecks = 0;
+            public uint fdwRevocationChecks = 1; // WTD_REVOKE_WHOLECHAIN
             public uint dwUnionChoice = 1; // WTD_CHOICE_FILE
             public IntPtr pFile = IntPtr.Zero;
             /// <summary>

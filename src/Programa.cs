@@ -613,6 +613,8 @@ namespace CallaRo.ArrancadorInstalador
                 if (fora != null) return fora;
             }
             catch { /* segue para o plano B (Shell) */ }
+            // O que o leitor próprio deixou a meio não pode passar pela cópia do Shell.
+            foreach (string resto in Directory.GetFiles(pastaDestino, "*.msu")) File.Delete(resto);
 
             // Plano B: Shell.Application (COM, por ProgID).
             Type shellType = Type.GetTypeFromProgID("Shell.Application");

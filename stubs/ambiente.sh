@@ -2,8 +2,9 @@
 # Monta os substitutos do Windows e dos servidores da Microsoft e corre o comando dado:
 # - chaves e certificados de usar e deitar fora, numa pasta temporária (nada disto é guardado);
 # - uma autoridade de teste, de confiança só para o Mono deste comando (XDG_CONFIG_HOME temporário);
-# - o substituto do instalador do .NET 4.8 (stubs/Ndp48), assinado por um certificado cujo
-#   assunto tem O=Microsoft Corporation, servido como go.microsoft.com/fwlink;
+# - o substituto do instalador do .NET 4.8 (stubs/Ndp48), assinado por um certificado da
+#   autoridade de teste cujo assunto tem O=Microsoft Corporation, servido como
+#   go.microsoft.com/fwlink, e uma cópia assinada por um certificado revogado (revogado.exe);
 # - o substituto dos servidores de descargas (stubs/Descargas), de pé enquanto o comando corre;
 # - libwintrust.so (stubs/wintrust.c) e shutdown.exe (stubs/shutdown.exe);
 # - o registo do Mono em MONO_REGISTRY_PATH (mantido se já vier definido), que sobrevive ao comando.
@@ -23,11 +24,23 @@ openssl pkcs12 -export -in servidor.pem -inkey servidor.key -passout pass:teste 
 export XDG_CONFIG_HOME=$temp/config
 cert-sync --quiet --user ac.pem
 
-openssl req -x509 -newkey rsa:2048 -nodes -days 2 -subj "/CN=Substituto/O=Microsoft Corporation" -keyout assinatura.key -out assinatura.pem 2>/dev/null
+# Dois certificados de assinatura com O=Microsoft Corporation, emitidos pela autoridade de teste;
+# o segundo é revogado na lista da autoridade (WINTRUST_CRL).
 export PASTA_DESCARGAS=$temp/servido
 mkdir -p "$PASTA_DESCARGAS/go.microsoft.com" lib
+touch indice
+printf '[ca]\ndefault_ca=ac\n[ac]\ndatabase=indice\ndefault_md=sha256\ndefault_crl_days=2\n' > ac.cnf
+for nome in assinatura revogada; do
+    openssl req -newkey rsa:2048 -nodes -subj "/CN=Substituto/O=Microsoft Corporation" -keyout $nome.key -out $nome.csr 2>/dev/null
+    openssl x509 -req -days 2 -in $nome.csr -CA ac.pem -CAkey ac.key -CAcreateserial -out $nome.pem 2>/dev/null
+done
+openssl ca -config ac.cnf -keyfile ac.key -cert ac.pem -revoke revogada.pem >/dev/null 2>&1
+openssl ca -config ac.cnf -keyfile ac.key -cert ac.pem -gencrl -out ac.crl 2>/dev/null
+export WINTRUST_RAIZES=$temp/ac.pem WINTRUST_CRL=$temp/ac.crl
 osslsigncode sign -certs assinatura.pem -key assinatura.key -in "$raiz/stubs/Ndp48/bin/Debug/net48/Ndp48.exe" \
     -out "$PASTA_DESCARGAS/go.microsoft.com/fwlink" >/dev/null
+osslsigncode sign -certs revogada.pem -key revogada.key -in "$raiz/stubs/Ndp48/bin/Debug/net48/Ndp48.exe" \
+    -out "$PASTA_DESCARGAS/revogado.exe" >/dev/null
 gcc -shared -fPIC -o lib/libwintrust.so "$raiz/stubs/wintrust.c"
 
 mono "$raiz/stubs/Descargas/bin/Debug/net48/Descargas.exe" "$PASTA_DESCARGAS" servidor.pfx teste > porta &

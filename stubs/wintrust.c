@@ -1,8 +1,12 @@
 /* Substituto de wintrust.dll do Windows, para o arrancador correr sob Mono (libwintrust.so).
-   WinVerifyTrust não verifica cadeia nenhuma: devolve 0 quando o ficheiro é uma imagem PE com a
-   tabela de certificados não vazia e TRUST_E_NOSIGNATURE nos outros casos. */
+   WinVerifyTrust confere a assinatura Authenticode com o osslsigncode: a cadeia até às raízes de
+   confiança de WINTRUST_RAIZES e, quando fdwRevocationChecks o pede, a revogação pela lista de
+   WINTRUST_CRL. Devolve 0 quando passa e TRUST_E_FAIL nos outros casos. */
+#include <fcntl.h>
+#include <spawn.h>
 #include <stdint.h>
-#include <stdio.h>
+#include <stdlib.h>
+#include <sys/wait.h>
 
 typedef struct
 {
@@ -23,14 +27,10 @@ typedef struct
     WINTRUST_FILE_INFO *pFile;
 } WINTRUST_DATA;
 
-#define TRUST_E_NOSIGNATURE ((int32_t)0x800B0100)
+#define TRUST_E_FAIL ((int32_t)0x800B010B)
+#define WTD_REVOKE_WHOLECHAIN 1
 
-static uint32_t ler32(FILE *f, long posicao)
-{
-    unsigned char b[4];
-    if (fseek(f, posicao, SEEK_SET) != 0 || fread(b, 1, 4, f) != 4) return 0;
-    return b[0] | b[1] << 8 | b[2] << 16 | (uint32_t)b[3] << 24;
-}
+extern char **environ;
 
 int32_t WinVerifyTrust(void *hwnd, const void *acao, WINTRUST_DATA *dados)
 {
@@ -53,18 +53,18 @@ int32_t WinVerifyTrust(void *hwnd, const void *acao, WINTRUST_DATA *dados)
     }
     caminho[n] = 0;
 
-    FILE *f = fopen(caminho, "rb");
-    if (!f) return TRUST_E_NOSIGNATURE;
-    int32_t resultado = TRUST_E_NOSIGNATURE;
-    uint32_t pe = ler32(f, 0x3C);
-    if ((ler32(f, 0) & 0xFFFF) == 0x5A4D && ler32(f, pe) == 0x4550)
-    {
-        /* Cabeçalho opcional a seguir aos 24 bytes do cabeçalho COFF; a entrada 4 dos diretórios
-           de dados é a tabela de certificados (endereço, tamanho). */
-        long opcional = pe + 24;
-        long diretorios = opcional + ((ler32(f, opcional) & 0xFFFF) == 0x20B ? 112 : 96);
-        if (ler32(f, diretorios + 4 * 8 + 4) != 0) resultado = 0;
-    }
-    fclose(f);
-    return resultado;
+    int revogacao = dados->fdwRevocationChecks == WTD_REVOKE_WHOLECHAIN;
+    char *argumentos[] = { "osslsigncode", "verify", "-CAfile", getenv("WINTRUST_RAIZES"), "-in", caminho,
+        revogacao ? "-CRLfile" : "-ignore-crl", revogacao ? getenv("WINTRUST_CRL") : NULL, NULL };
+    /* O que o osslsigncode escreve não interessa, só o código de saída. */
+    posix_spawn_file_actions_t saidas;
+    posix_spawn_file_actions_init(&saidas);
+    posix_spawn_file_actions_addopen(&saidas, 1, "/dev/null", O_WRONLY, 0);
+    posix_spawn_file_actions_adddup2(&saidas, 1, 2);
+    pid_t filho;
+    int estado;
+    int erro = posix_spawnp(&filho, "osslsigncode", &saidas, NULL, argumentos, environ);
+    posix_spawn_file_actions_destroy(&saidas);
+    if (erro != 0 || waitpid(filho, &estado, 0) != filho) return TRUST_E_FAIL;
+    return WIFEXITED(estado) && WEXITSTATUS(estado) == 0 ? 0 : TRUST_E_FAIL;
 }

@@ -87,6 +87,10 @@ namespace CallaRo.ArrancadorInstalador.Testes
                 File.Copy(typeof(Programa).Assembly.Location, servido, true);
                 Falha("0", String.Format(Textos.T("erro_assinatura"), Net) + manual);
 
+                // Assinado por um certificado que a autoridade revogou e que ainda não expirou.
+                File.Copy(Path.Combine(Environment.GetEnvironmentVariable("PASTA_DESCARGAS"), "revogado.exe"), servido, true);
+                Falha("0", String.Format(Textos.T("erro_assinatura"), Net) + manual);
+
                 File.Delete(servido);
                 string erro = Falha("0", null);
                 Assert.StartsWith(String.Format(Textos.T("erro_download"), Net, ""), erro);
