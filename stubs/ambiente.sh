@@ -37,10 +37,9 @@ done
 openssl ca -config ac.cnf -keyfile ac.key -cert ac.pem -revoke revogada.pem >/dev/null 2>&1
 openssl ca -config ac.cnf -keyfile ac.key -cert ac.pem -gencrl -out ac.crl 2>/dev/null
 export WINTRUST_RAIZES=$temp/ac.pem WINTRUST_CRL=$temp/ac.crl
-osslsigncode sign -certs assinatura.pem -key assinatura.key -in "$raiz/stubs/Ndp48/bin/Debug/net48/Ndp48.exe" \
-    -out "$PASTA_DESCARGAS/go.microsoft.com/fwlink" >/dev/null
-osslsigncode sign -certs revogada.pem -key revogada.key -in "$raiz/stubs/Ndp48/bin/Debug/net48/Ndp48.exe" \
-    -out "$PASTA_DESCARGAS/revogado.exe" >/dev/null
+ndp48=$raiz/stubs/Ndp48/bin/Debug/net48/Ndp48.exe
+osslsigncode sign -certs assinatura.pem -key assinatura.key -in "$ndp48" -out "$PASTA_DESCARGAS/go.microsoft.com/fwlink" >/dev/null
+osslsigncode sign -certs revogada.pem -key revogada.key -in "$ndp48" -out "$PASTA_DESCARGAS/revogado.exe" >/dev/null
 gcc -shared -fPIC -o lib/libwintrust.so "$raiz/stubs/wintrust.c"
 
 mono "$raiz/stubs/Descargas/bin/Debug/net48/Descargas.exe" "$PASTA_DESCARGAS" servidor.pfx teste > porta &

@@ -76,7 +76,8 @@ namespace CallaRo.ArrancadorInstalador.Testes
         [Fact]
         public void ErrosDeixamAJanelaUtilizavel()
         {
-            string servido = Path.Combine(Path.Combine(Environment.GetEnvironmentVariable("PASTA_DESCARGAS"), "go.microsoft.com"), "fwlink");
+            string pasta = Environment.GetEnvironmentVariable("PASTA_DESCARGAS");
+            string servido = Path.Combine(Path.Combine(pasta, "go.microsoft.com"), "fwlink");
             byte[] assinado = File.ReadAllBytes(servido);
             string manual = "\n\n" + Textos.T("usa_manual");
             try
@@ -88,7 +89,7 @@ namespace CallaRo.ArrancadorInstalador.Testes
                 Falha("0", String.Format(Textos.T("erro_assinatura"), Net) + manual);
 
                 // Assinado por um certificado que a autoridade revogou e que ainda não expirou.
-                File.Copy(Path.Combine(Environment.GetEnvironmentVariable("PASTA_DESCARGAS"), "revogado.exe"), servido, true);
+                File.Copy(Path.Combine(pasta, "revogado.exe"), servido, true);
                 Falha("0", String.Format(Textos.T("erro_assinatura"), Net) + manual);
 
                 File.Delete(servido);
