@@ -457,7 +457,7 @@ namespace CallaRo.ArrancadorInstalador
                     string wusa = Path.Combine(Environment.SystemDirectory, "wusa.exe");
                     int ps = Correr(wusa, "\"" + msu + "\" /quiet /norestart");
                     // 0, 3010 (à espera de reinício) e 0x00240006 (já instalada).
-                    if (ps == 0 || ps == 3010 || ps == unchecked((int)0x00240006))
+                    if (ps == 0 || ps == 3010 || ps == 0x00240006)
                     {
                         // Success here always asks for a restart, because WMF 5.1 needs one to
                         // take effect.
@@ -747,7 +747,7 @@ namespace CallaRo.ArrancadorInstalador
             var buffer = new byte[81920];
             while (quantos > 0)
             {
-                int n = origem.Read(buffer, 0, (int)Math.Min((long)buffer.Length, quantos));
+                int n = origem.Read(buffer, 0, (int)Math.Min(buffer.Length, quantos));
                 // Stops on a premature end of stream; the caller notices it through the size
                 // check.
                 if (n <= 0) break;
