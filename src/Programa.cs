@@ -18,7 +18,7 @@ namespace CallaRo.ArrancadorInstalador
     /// <summary>
     /// O instalador não exige .NET nem PowerShell 5.1. Existindo os dois, corre direto.
     /// Faltando algum deles, mostra uma janela simples com os links oficiais e um botão
-    /// "Instalar agora" que descarrega e instala o que falta.
+    /// "Instalar automaticamente" que descarrega e instala o que falta.
     /// </summary>
     internal static class Programa
     {
